@@ -28,7 +28,7 @@ namespace TALVOTOR.Reader
                 lock (this.syncRoot)
                 {
                     this.OnSwitch(value);
-                    this.enbale = value;
+                    this.enbale = value && this.capture != null;
                 }
             }
         }

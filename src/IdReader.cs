@@ -99,17 +99,22 @@ namespace TALVOTOR.Reader
                 return;
             }
 
-            var result = this.ReadOne();
-            if (result != null)
+            try
             {
-                var handler = this.OnRead;
-                if (handler != null)
+                var result = this.ReadOne();
+                if (result != null)
                 {
-                    handler(result);
+                    var handler = this.OnRead;
+                    if (handler != null)
+                    {
+                        handler(result);
+                    }
                 }
             }
-
-            this.Disconnect();
+            finally
+            {
+                this.Disconnect();
+            }
         }
 
         private bool Connect()

@@ -32,9 +32,9 @@ namespace TALVOTOR.Reader
             Instance.FpReader.OnRead = FpReader_OnRead;
             Instance.CameraReader.OnRead = CameraReader_OnRead;
 
-            Instance.IdReader.Enable = true;
-            Instance.FpReader.Enable = true;
-            Instance.CameraReader.Enable = true;
+            Instance.IdReader.Enable |= (role & Role.IdReader) == Role.IdReader;
+            Instance.FpReader.Enable |= (role & Role.FpReader) == Role.FpReader;
+            Instance.CameraReader.Enable |= (role & Role.CameraReader) == Role.CameraReader;
 
             this.CurrentContext.Session.Tag.Set("Role", role);
             return true;

@@ -109,7 +109,7 @@ namespace NetworkSocket
                     Task.Run(() => this.ServeAsync(client));
                 }
             }
-            catch (Exception)
+            catch
             {
             }
         }
@@ -126,7 +126,6 @@ namespace NetworkSocket
             this.SessionManager.Sessions[session] = true;
             try
             {
-                this.RaisePlugs(plug => plug.OnConnected(this, session));
                 var buffer = new byte[1024];
                 var count = await session.Stream.ReadAsync(buffer, 0, buffer.Length);
                 var head = Encoding.ASCII.GetString(buffer, 0, count);
@@ -138,7 +137,7 @@ namespace NetworkSocket
                     }
                 }
             }
-            catch (Exception)
+            catch
             {
             }
             finally
@@ -334,7 +333,6 @@ namespace NetworkSocket.WebSocket
             var socket = WebSocketProtocol.CreateFromStream(session.Stream, true, null, TimeSpan.Zero);
             var wrapper = new JsonWebSocketSession(session, socket);
             session.Wrapper = wrapper;
-            listener.RaisePlugs(plug => plug.OnAuthenticated(listener, session));
 
             var buffer = new byte[8192];
             var message = new MemoryStream();
@@ -350,7 +348,6 @@ namespace NetworkSocket.WebSocket
                 message.Write(buffer, 0, result.Count);
                 if (result.EndOfMessage)
                 {
-                    listener.RaisePlugs(plug => plug.OnRequested(listener, session));
                     this.Execute(listener, wrapper, Encoding.UTF8.GetString(message.ToArray()));
                     message.SetLength(0);
                 }
@@ -475,7 +472,7 @@ namespace NetworkSocket.Util
                         }
                     }
                 }
-                catch (Exception)
+                catch
                 {
                 }
             }

@@ -1,7 +1,8 @@
 /* Stand-in for termb.dll, the ID card reader, built to libtermb.so. The reader is attached on port 1001
-   while TERMB_CARD is set; a card lies on it while the file that TERMB_CARD names exists. That file holds
-   the card's fields, GB2312 text, one a line: name, sex, nation, birthday, address, ID number, issuing
-   authority, valid from, valid to, then the path of the photo (a BMP). */
+   while TERMB_CARD is set, and the port opens once until it is closed; a card lies on it while the file
+   that TERMB_CARD names exists. That file holds the card's fields, GB2312 text, one a line: name, sex,
+   nation, birthday, address, ID number, issuing authority, valid from, valid to, then the path of the
+   photo (a BMP). */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -10,10 +11,11 @@
 enum { NAME, SEX, NATION, BIRTHDAY, ADDRESS, ID_CODE, DEPARTMENT, START_DATE, END_DATE, PHOTO, FIELDS };
 
 static char fields[FIELDS][512];
+static int opened;
 
 int CVR_InitComm(int port)
 {
-    return getenv("TERMB_CARD") != NULL && port == 1001;
+    return getenv("TERMB_CARD") != NULL && port == 1001 && opened++ == 0;
 }
 
 int CVR_Authenticate(void)
@@ -76,5 +78,6 @@ GET(GetEndDate, END_DATE)
 
 int CVR_CloseComm(void)
 {
+    opened = 0;
     return 1;
 }

@@ -143,11 +143,11 @@ namespace TALVOTOR.Reader.Tests
             this.program = program;
         }
 
-        private byte[] PutCard()
+        private byte[] PutCard(string birthDay = "1990-05-17")
         {
             var photo = Guid.NewGuid().ToByteArray();
             File.WriteAllBytes(this.program.Card + ".bmp", photo);
-            var fields = new[] { "张三", "女", "汉", "1990-05-17", "北京市东城区东长安街1号", "110101199005170020", "北京市公安局", "2010.01.01", "2030.01.01", this.program.Card + ".bmp" };
+            var fields = new[] { "张三", "女", "汉", birthDay, "北京市东城区东长安街1号", "110101199005170020", "北京市公安局", "2010.01.01", "2030.01.01", this.program.Card + ".bmp" };
             ProgramFixture.Put(this.program.Card, Encoding.GetEncoding("GB2312").GetBytes(string.Join("\n", fields)));
             return photo;
         }
@@ -205,8 +205,12 @@ namespace TALVOTOR.Reader.Tests
         public void IdReaderPushesTheCard()
         {
             using (var client = new Client())
+            using (var camera = new Client())
             {
                 Assert.True(client.Call("Subscribe", "IdReader").Value<bool>("body"));
+                camera.Call("Subscribe", Role.CameraReader);
+                this.PutCard(string.Empty);
+                Assert.True(ProgramFixture.Wait(() => File.Exists(this.program.Card) == false, 5));
                 var photo = this.PutCard();
                 var card = client.Next("OnReadIdCard", 10)["body"][0];
                 Assert.Equal("1", card.Value<string>("sex"));
@@ -214,6 +218,7 @@ namespace TALVOTOR.Reader.Tests
                 Assert.Equal("110101199005170020", card.Value<string>("idCode"));
                 Assert.Equal("1990-05-17", card.Value<string>("birthDay"));
                 Assert.Equal(Convert.ToBase64String(photo), card.Value<string>("imageBase64"));
+                Assert.Null(camera.Next("OnReadIdCard", 1));
             }
         }
 
@@ -234,15 +239,11 @@ namespace TALVOTOR.Reader.Tests
         }
 
         [Fact]
-        public void CameraReaderPushesAMirroredFrameAndNoCard()
+        public void CameraReaderPushesAMirroredFrame()
         {
             using (var client = new Client())
             {
                 Assert.True(client.Call("Subscribe", (int)Role.CameraReader).Value<bool>("body"));
-                this.PutCard();
-                Assert.True(ProgramFixture.Wait(() => File.Exists(this.program.Card) == false, 5));
-                Assert.Null(client.Next("OnReadIdCard", 1));
-
                 var jpeg = (string)client.Next("OnReadCameraImage", 10)["body"][0];
                 using (var frame = new Bitmap(new MemoryStream(Convert.FromBase64String(jpeg))))
                 {
