@@ -16,19 +16,19 @@ namespace TALVOTOR.Reader
         public Action<string> OnRead;
 
         private readonly object syncRoot = new object();
-        private bool enbale = false;
+        private bool enable = false;
         public bool Enable
         {
             get
             {
-                return this.enbale;
+                return this.enable;
             }
             set
             {
                 lock (this.syncRoot)
                 {
                     this.OnSwitch(value);
-                    this.enbale = value && this.capture != null;
+                    this.enable = value && this.capture != null;
                 }
             }
         }

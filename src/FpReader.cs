@@ -30,11 +30,11 @@ namespace TALVOTOR.Reader
 
         public Action<string> OnRead;
 
-        private bool enbale = false;
+        private bool enable = false;
         public bool Enable
         {
-            get { return this.enbale; }
-            set { this.enbale = value; }
+            get { return this.enable; }
+            set { this.enable = value; }
         }
 
 

@@ -54,11 +54,11 @@ namespace TALVOTOR.Reader
         private extern static int GetManuID(ref byte strTmp);
         public Action<IdResult> OnRead;
 
-        private bool enbale = false;
+        private bool enable = false;
         public bool Enable
         {
-            get { return this.enbale; }
-            set { this.enbale = value; }
+            get { return this.enable; }
+            set { this.enable = value; }
         }
 
         public IdReader()
