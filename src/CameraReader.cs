@@ -97,8 +97,8 @@ namespace TALVOTOR.Reader
                 {
                     this.capture = new Capture();
                     this.capture.FlipType = FLIP.HORIZONTAL;
-                    this.capture.SetCaptureProperty(Emgu.CV.CvEnum.CAP_PROP.CV_CAP_PROP_FRAME_WIDTH, 320d);
-                    this.capture.SetCaptureProperty(Emgu.CV.CvEnum.CAP_PROP.CV_CAP_PROP_FRAME_HEIGHT, 240d);
+                    this.capture.SetCaptureProperty(CAP_PROP.CV_CAP_PROP_FRAME_WIDTH, 320d);
+                    this.capture.SetCaptureProperty(CAP_PROP.CV_CAP_PROP_FRAME_HEIGHT, 240d);
                 }
             }
             catch (Exception ex)

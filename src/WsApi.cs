@@ -13,7 +13,7 @@ namespace TALVOTOR.Reader
         /// 获取版本
         /// </summary>
         /// <returns></returns>
-        [ApiAttribute]
+        [Api]
         public string GetVersion()
         {
             var version = Assembly.GetEntryAssembly().GetName().Version;
