@@ -53,9 +53,8 @@ namespace TALVOTOR.Reader
         /// <returns></returns>
         private static IEnumerable<JsonWebSocketSession> GetSessionByRole(Role role)
         {
-            var sessions = Instance.WebsocketListener.SessionManager.FilterWrappers<JsonWebSocketSession>()
+            return Instance.WebsocketListener.SessionManager.FilterWrappers<JsonWebSocketSession>()
                 .Where(item => (item.Tag.Get("Role").As<Role>(Role.UnKonw) & role) == role);
-            return sessions;
         }
 
         private static void IdReader_OnRead(IdResult result)
